@@ -101,10 +101,10 @@ namespace Atlas
 
         public static bool Under(string path, string root)
         {
-            path = Path.GetFullPath(path).TrimEnd('\\');
-            root = Path.GetFullPath(root).TrimEnd('\\');
+            path = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
+            root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
             // The appended separator keeps "C:\data2" from counting as under "C:\data".
-            return path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+            return path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         public static void NoLinks(string p)

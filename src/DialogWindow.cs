@@ -1,5 +1,6 @@
 using System; using System.Drawing; using System.Runtime.InteropServices; using System.Windows.Forms;
-namespace Atlas { public static class MessageBox {
+namespace Atlas { public class DialogWindow : Form {}
+ public static class MessageBox {
  public static DialogResult Show(string text,string caption="Information",MessageBoxButtons buttons=MessageBoxButtons.OK,MessageBoxIcon icon=MessageBoxIcon.None,MessageBoxDefaultButton def=MessageBoxDefaultButton.Button1){return Show(null,text,caption,buttons,icon,def);}
  /// <summary>
  /// The dialog is disposed on return, so callers of Show never hold it; use Create to keep the

@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace Atlas
+{
+    /// <summary>
+    /// The main window: three navigation sections, fourteen pages shown one at a time, a Back
+    /// history and one background task at a time. With fixture set (self-test and preview)
+    /// nothing is loaded or saved and no dialog is shown.
+    /// </summary>
+    public class MainForm : Form
+    {
+        readonly bool fixture;
+        Settings settings;
+        readonly List<AtlasButton> navigation = new List<AtlasButton>();
+        readonly List<Control> pages = new List<Control>();
+        readonly Stack<int> history = new Stack<int>();
+        readonly ToolTip tips = new ToolTip();
+        readonly Panel content = new Panel { Dock = DockStyle.Fill };
+        readonly Label status = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, UseMnemonic = false };
+        readonly ListBox activity = new ListBox { Height = 420, HorizontalScrollbar = true };
+        Button backButton, cancelButton;
+        int current = -1;
+        bool busy;
+        CancellationTokenSource cancel = new CancellationTokenSource();
+        CancellationToken token { get { return cancel.Token; } }
+        TextBox destination, backupPassword, newSource;
+        CheckedListBox sources;
+        CheckBox encrypt;
+
+        public MainForm(bool fixture)
+        {
+            this.fixture = fixture;
+            settings = fixture ? new Settings() : Settings.Load();
+            float scale; using (var g = CreateGraphics()) scale = g.DpiX / 96f;
+            Text = "TorriVio Atlas"; StartPosition = FormStartPosition.CenterScreen;
+            MinimumSize = new Size((int)(900 * scale), (int)(650 * scale)); Size = new Size((int)(1100 * scale), (int)(760 * scale));
+            var header = new Panel { Dock = DockStyle.Top, Height = 60, Padding = new Padding(12, 10, 12, 10) };
+            backButton = new AtlasButton("‹ Back", (s, e) => GoBack()) { Dock = DockStyle.Left, Visible = false };
+            var title = new Label { Text = "TorriVio Atlas", Dock = DockStyle.Left, AutoSize = true, Padding = new Padding(12, 8, 0, 0), Font = new Font(Font.FontFamily, 14, FontStyle.Bold) };
+            var bar = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
+            foreach (var section in new[] { Tuple.Create("Home", 0), Tuple.Create("Files", 13), Tuple.Create("Settings", 6) })
+            {
+                int target = section.Item2;
+                var button = new AtlasButton(section.Item1, (s, e) => Navigate(target));
+                navigation.Add(button); bar.Controls.Add(button);
+            }
+            header.Controls.Add(title); header.Controls.Add(backButton); header.Controls.Add(bar);
+            var footer = new Panel { Dock = DockStyle.Bottom, Height = 40, Padding = new Padding(12, 4, 12, 4) };
+            cancelButton = new AtlasButton("Cancel", (s, e) => cancel.Cancel()) { Dock = DockStyle.Right, Visible = false };
+            footer.Controls.Add(status); footer.Controls.Add(cancelButton);
+            Controls.Add(content); Controls.Add(footer); Controls.Add(header);
+            BuildPages();
+            ContextHelp.Attach(this, tips);
+            ApplyTheme();
+        }
+
+        /// <summary>
+        /// Pages stay visible until the window's controls exist: Mono leaves a control empty
+        /// when it was hidden while its window was first created.
+        /// </summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (current < 0) Display(0);
+        }
+
+        Stack Page(string title, string intro)
+        {
+            var page = new Stack();
+            page.Add(new Label { Text = title, AutoSize = true, Font = new Font(Font.FontFamily, 18, FontStyle.Bold), Margin = new Padding(0, 0, 0, 8), UseMnemonic = false });
+            if (intro != null) page.Add(new Label { Text = intro, AutoSize = true, Margin = new Padding(0, 0, 0, 16), UseMnemonic = false });
+            pages.Add(page); content.Controls.Add(page);
+            return page;
+        }
+
+        static Label Caption(string text) { return new Label { Text = text, AutoSize = true, Margin = new Padding(0, 8, 0, 2), UseMnemonic = false }; }
+
+        TextBox Field(Stack page, string caption, bool secret = false)
+        {
+            page.Add(Caption(caption));
+            return page.Add(new TextBox { AccessibleName = caption, UseSystemPasswordChar = secret });
+        }
+
+        /// <summary>
+        /// A folder field with a "Choose..." button that opens the folder dialog.
+        /// </summary>
+        TextBox FolderField(Stack page, string caption)
+        {
+            var box = Field(page, caption);
+            page.Add(Stack.Row(new AtlasButton("Choose folder...", (s, e) => { var chosen = ChooseFolder(); if (chosen != null) box.Text = chosen; })));
+            return box;
+        }
+
+        string ChooseFolder()
+        {
+            if (fixture) return null;
+            using (var dialog = new FolderBrowserDialog()) return dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
+        }
+
+        AtlasButton Link(string text, int page) { return new AtlasButton(text, (s, e) => Navigate(page)); }
+
+        void BuildPages()
+        {
+            var home = Page("Welcome to Atlas", "Back up your folders into a vault, restore them, or keep a copy in the cloud.");
+            home.Add(new AtlasCard("Back up", "Copy chosen folders into a plain or password-protected vault.", Link("Back up files", 1)));
+            home.Add(new AtlasCard("Restore", "Bring files back from a verified snapshot into a new folder.", Link("Restore files", 2)));
+            home.Add(new AtlasCard("Cloud copies", "Copy a vault to WebDAV, Dropbox, Google Drive or OneDrive.", Link("Cloud copies", 11)));
+            BuildBackup();
+            for (int i = 2; i < 14; i++) Page(new[] { "", "", "Restore", "Verify", "Daily schedule", "Activity", "Settings", "Clean temporary files", "WebDAV copy", "Cloud account", "Updates", "Cloud copies", "About Atlas", "Files" }[i], null);
+            pages[5].Controls.Add(activity);
+            foreach (var link in new[] { Link("Updates", 10), Link("About Atlas", 12) }) pages[6].Controls.Add(link);
+            foreach (var link in new[] { Link("WebDAV", 8), Link("Dropbox", 9), Link("Google Drive", 9), Link("OneDrive", 9) }) pages[11].Controls.Add(link);
+            pages[12].Controls.Add(new Label { Text = Notices.Text, AutoSize = true, UseMnemonic = false });
+            foreach (var link in new[] { Link("Back up", 1), Link("Restore", 2), Link("Verify", 3), Link("Daily schedule", 4), Link("Activity", 5), Link("Clean temporary files", 7) }) pages[13].Controls.Add(link);
+        }
+
+        void BuildBackup()
+        {
+            var page = Page("Back up", "Choose the folders to back up and the vault folder. An empty or new folder becomes a new vault.");
+            page.Add(Caption("Folders to back up"));
+            sources = page.Add(new CheckedListBox { Height = 120, CheckOnClick = true, AccessibleName = "Folders to back up" });
+            newSource = Field(page, "Folder to add (type a path, or leave empty to choose one)");
+            page.Add(Stack.Row(new AtlasButton("Add folder", (s, e) => AddSource()), new AtlasButton("Remove folder", (s, e) => { if (sources.SelectedIndex >= 0) sources.Items.RemoveAt(sources.SelectedIndex); })));
+            destination = FolderField(page, "Backup vault folder");
+            if (!fixture) destination.Text = settings.LastBackupFolder ?? "";
+            encrypt = page.Add(new CheckBox { Text = "Encrypt with a password", AutoSize = true, Margin = new Padding(0, 8, 0, 0) });
+            backupPassword = Field(page, "Password (at least 12 characters for a new encrypted vault)", true);
+            page.Add(Stack.Row(new AtlasButton("Start backup", (s, e) => StartBackup())));
+            page.Add(Stack.Row(Link("Cloud copies", 11), Link("Daily schedule", 4)));
+        }
+
+        void AddSource()
+        {
+            string path = newSource.Text.Trim();
+            if (path.Length == 0) path = ChooseFolder() ?? "";
+            if (!Directory.Exists(path)) { Message("Choose an existing folder to back up.", "Add folder"); return; }
+            sources.Items.Add(Path.GetFullPath(path), true); newSource.Text = "";
+        }
+
+        void StartBackup()
+        {
+            string[] folders = sources.CheckedItems.Cast<string>().ToArray();
+            string vault = destination.Text.Trim(), password = backupPassword.Text; bool encrypted = encrypt.Checked;
+            if (vault.Length == 0) { Message("Choose a backup vault folder.", "Back up"); return; }
+            settings.LastBackupFolder = vault; Save();
+            Run("Backup", () =>
+            {
+                bool create = !File.Exists(Path.Combine(vault, "atlas-vault.json"));
+                using (var v = new Vault(vault, password, create, create && encrypted)) return "Backup saved as snapshot " + v.Backup(folders, Log, token) + ".";
+            }, r => backupPassword.Text = "", true);
+        }
+
+        void Save() { if (!fixture) settings.Save(); }
+
+        void Log(string line)
+        {
+            if (InvokeRequired) { BeginInvoke((Action)(() => Log(line))); return; }
+            activity.Items.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + line);
+            activity.TopIndex = Math.Max(0, activity.Items.Count - 1);
+        }
+
+        /// <summary>
+        /// Shows a message in the status line, and as a dialog unless this is a fixture window.
+        /// </summary>
+        void Message(string text, string caption)
+        {
+            status.Text = text; Log(text);
+            if (!fixture) MessageBox.Show(this, text, caption);
+        }
+
+        void ApplyTheme()
+        {
+            bool light = settings.Theme == "light";
+            Color back = light ? Color.White : Color.FromArgb(25, 30, 34), fore = light ? Color.FromArgb(28, 35, 40) : Color.FromArgb(236, 240, 242);
+            Color field = light ? Color.FromArgb(243, 245, 247) : Color.FromArgb(38, 45, 51), button = light ? Color.FromArgb(228, 232, 236) : Color.FromArgb(48, 56, 63), accent = Color.FromArgb(0, 103, 184);
+            Action<Control> paint = null;
+            paint = c =>
+            {
+                var b = c as AtlasButton;
+                c.BackColor = b != null ? (b.Selected ? accent : button) : c is TextBoxBase || c is ListBox ? field : back;
+                c.ForeColor = b != null && b.Selected ? Color.White : fore;
+                if (b != null) b.FlatAppearance.BorderColor = b.Selected ? accent : field;
+                foreach (Control child in c.Controls) paint(child);
+            };
+            paint(this);
+        }
+
+        void Navigate(int index)
+        {
+            if (current >= 0 && current != index) history.Push(current);
+            Display(index);
+        }
+
+        void GoBack() { if (history.Count > 0) Display(history.Pop()); }
+
+        void Display(int index)
+        {
+            current = index;
+            for (int i = 0; i < pages.Count; i++) pages[i].Visible = i == index;
+            int section = index == 0 || index == 8 || index == 9 || index == 11 ? 0 : index == 6 || index == 10 || index == 12 ? 2 : 1;
+            for (int i = 0; i < navigation.Count; i++) navigation[i].Selected = i == section;
+            backButton.Visible = history.Count > 0;
+            ApplyTheme();
+        }
+
+        /// <summary>
+        /// Runs work on a background thread, one task at a time. busy is released before done
+        /// runs on the UI thread; errors are shown, and a completion message only when the
+        /// settings ask for it.
+        /// </summary>
+        void Run(string title, Func<string> work, Action<string> done, bool cancellable)
+        {
+            if (busy) { Message("Wait for the current task to finish.", title); return; }
+            busy = true; cancel = new CancellationTokenSource(); cancelButton.Visible = cancellable;
+            status.Text = title + "..."; Log(title + " started.");
+            var thread = new Thread(() =>
+            {
+                string result = null; Exception error = null;
+                try { result = work(); } catch (Exception e) { error = e; }
+                BeginInvoke((Action)(() =>
+                {
+                    busy = false; cancelButton.Visible = false;
+                    if (error is OperationCanceledException) { Message(title + " was cancelled.", title); return; }
+                    if (error != null) { Message(error.Message, title + " did not finish"); return; }
+                    status.Text = result; Log(result);
+                    if (done != null) done(result);
+                    if (settings.Notify && !fixture) MessageBox.Show(this, result, title);
+                }));
+            }) { IsBackground = true };
+            thread.Start();
+        }
+
+        /// <summary>
+        /// Shows a page in the chosen theme and saves the window's content, as the screen shows it, as
+        /// a PNG.
+        /// </summary>
+        public void Preview(string png, int page, bool light)
+        {
+            Navigate(page);
+            settings.Theme = light ? "light" : "dark"; ApplyTheme();
+            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(25); }
+            using (var bitmap = new Bitmap(ClientSize.Width, ClientSize.Height))
+            {
+                using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, ClientSize);
+                bitmap.Save(png, ImageFormat.Png);
+            }
+        }
+    }
+}
