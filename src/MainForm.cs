@@ -33,13 +33,14 @@ namespace Atlas
         TextBox destination, backupPassword, newSource;
         CheckedListBox sources;
         CheckBox encrypt;
+        Label cloudTitle, scheduleResult;
 
         public MainForm(bool fixture)
         {
             this.fixture = fixture;
             settings = fixture ? new Settings() : Settings.Load();
             float scale; using (var g = CreateGraphics()) scale = g.DpiX / 96f;
-            Text = "TorriVio Atlas"; StartPosition = FormStartPosition.CenterScreen;
+            Text = "TorriVio Atlas"; StartPosition = FormStartPosition.CenterScreen; if (fixture) FormBorderStyle = FormBorderStyle.None;
             MinimumSize = new Size((int)(900 * scale), (int)(650 * scale)); Size = new Size((int)(1100 * scale), (int)(760 * scale));
             var header = new Panel { Dock = DockStyle.Top, Height = 60, Padding = new Padding(12, 10, 12, 10) };
             backButton = new AtlasButton("‹ Back", (s, e) => GoBack()) { Dock = DockStyle.Left, Visible = false };
@@ -113,12 +114,20 @@ namespace Atlas
             home.Add(new AtlasCard("Restore", "Bring files back from a verified snapshot into a new folder.", Link("Restore files", 2)));
             home.Add(new AtlasCard("Cloud copies", "Copy a vault to WebDAV, Dropbox, Google Drive or OneDrive.", Link("Cloud copies", 11)));
             BuildBackup();
-            for (int i = 2; i < 14; i++) Page(new[] { "", "", "Restore", "Verify", "Daily schedule", "Activity", "Settings", "Clean temporary files", "WebDAV copy", "Cloud account", "Updates", "Cloud copies", "About Atlas", "Files" }[i], null);
-            pages[5].Controls.Add(activity);
-            foreach (var link in new[] { Link("Updates", 10), Link("About Atlas", 12) }) pages[6].Controls.Add(link);
-            foreach (var link in new[] { Link("WebDAV", 8), Link("Dropbox", 9), Link("Google Drive", 9), Link("OneDrive", 9) }) pages[11].Controls.Add(link);
-            pages[12].Controls.Add(new Label { Text = Notices.Text, AutoSize = true, UseMnemonic = false });
-            foreach (var link in new[] { Link("Back up", 1), Link("Restore", 2), Link("Verify", 3), Link("Daily schedule", 4), Link("Activity", 5), Link("Clean temporary files", 7) }) pages[13].Controls.Add(link);
+            BuildRestore();
+            BuildVerify();
+            BuildSchedule();
+            Page("Activity", "What the tasks of this session reported, newest last.").Add(activity);
+            BuildSettings();
+            BuildCleanup();
+            BuildWebDav();
+            cloudTitle = (Label)Page("Cloud account", null).Controls[0];
+            var updates = Page("Updates", "Atlas " + Application.ProductVersion + ". A release signed by the publisher checks the publisher's website for a newer version when you ask.");
+            updates.Add(Stack.Row(new AtlasButton("Check for updates", (s, e) => Run("Update check", AppUpdater.Check, null, false))));
+            BuildCloudCopies();
+            Page("About Atlas", null).Add(new Label { Text = Notices.Text, AutoSize = true, UseMnemonic = false });
+            var files = Page("Files", "Back up, restore and check your vaults.");
+            files.Add(Stack.Row(Link("Back up", 1), Link("Restore", 2), Link("Verify", 3), Link("Daily schedule", 4), Link("Activity", 5), Link("Clean temporary files", 7)));
         }
 
         void BuildBackup()
@@ -134,6 +143,131 @@ namespace Atlas
             backupPassword = Field(page, "Password (at least 12 characters for a new encrypted vault)", true);
             page.Add(Stack.Row(new AtlasButton("Start backup", (s, e) => StartBackup())));
             page.Add(Stack.Row(Link("Cloud copies", 11), Link("Daily schedule", 4)));
+        }
+
+        /// <summary>
+        /// Vault folder, password and the snapshot list that "Show snapshots" fills.
+        /// </summary>
+        ListBox SnapshotPicker(Stack page, out TextBox vault, out TextBox password)
+        {
+            var folder = vault = FolderField(page, "Backup vault folder");
+            var secret = password = Field(page, "Vault password (leave empty for a plain vault)", true);
+            if (!fixture) vault.Text = settings.LastBackupFolder ?? "";
+            var list = new ListBox { Height = 120, AccessibleName = "Snapshots" };
+            page.Add(Stack.Row(new AtlasButton("Show snapshots", (s, e) =>
+            {
+                string path = folder.Text.Trim(), key = secret.Text; List<string> found = null;
+                Run("Open vault", () => { using (var v = new Vault(path, key, false, false)) found = v.Snapshots(); return found.Count + " snapshots in " + path + "."; },
+                    r => { list.Items.Clear(); list.Items.AddRange(found.ToArray()); if (found.Count > 0) list.SelectedIndex = 0; }, false);
+            })));
+            page.Add(Caption("Snapshots, newest first"));
+            return page.Add(list);
+        }
+
+        void BuildRestore()
+        {
+            var page = Page("Restore", "Open a vault, choose a snapshot and a folder. Every file is verified first, then restored into a new folder there.");
+            TextBox vault, password; var list = SnapshotPicker(page, out vault, out password);
+            var target = FolderField(page, "Restore into folder");
+            page.Add(Stack.Row(new AtlasButton("Restore snapshot", (s, e) =>
+            {
+                string path = vault.Text.Trim(), key = password.Text, snapshot = list.SelectedItem as string, into = target.Text.Trim();
+                if (snapshot == null || into.Length == 0) { Message("Choose a snapshot and a folder to restore into.", "Restore"); return; }
+                Run("Restore", () => { using (var v = new Vault(path, key, false, false)) return "Restored and verified into " + v.Restore(snapshot, into, Log, token); }, null, true);
+            })));
+        }
+
+        void BuildVerify()
+        {
+            var page = Page("Verify", "Check that every file of a snapshot can still be read and matches its checksum.");
+            TextBox vault, password; var list = SnapshotPicker(page, out vault, out password);
+            page.Add(Stack.Row(new AtlasButton("Verify snapshot", (s, e) =>
+            {
+                string path = vault.Text.Trim(), key = password.Text, snapshot = list.SelectedItem as string;
+                if (snapshot == null) { Message("Choose a snapshot to verify.", "Verify"); return; }
+                Run("Verify", () => { using (var v = new Vault(path, key, false, false)) v.Verify(snapshot, Log, token); return "Snapshot " + snapshot + " verified."; }, null, true);
+            })));
+        }
+
+        void BuildSchedule()
+        {
+            var page = Page("Daily schedule", "Back up the checked folders of the Back up page into its vault every day. The vault needs a completed backup first.");
+            var time = Field(page, "Daily time (HH:mm)"); time.Text = "02:30";
+            var password = Field(page, "Vault password (for an encrypted vault)", true);
+            var consent = page.Add(new CheckBox { Text = "Save this password protected for this Windows account", AutoSize = true });
+            page.Add(Stack.Row(new AtlasButton("Create schedule", (s, e) =>
+            {
+                string[] folders = sources.CheckedItems.Cast<string>().ToArray(); string vault = destination.Text.Trim(), key = password.Text, at = time.Text.Trim(); bool save = consent.Checked;
+                Run("Create schedule", () => { Schedules.Register(Schedules.Create(folders, vault, key, at, save)); return "Daily backup scheduled at " + at + "."; }, r => password.Text = "", false);
+            }), new AtlasButton("Remove schedule", (s, e) => Run("Remove schedule", () => { Schedules.Remove(); return "Daily schedule removed."; }, null, false))));
+            page.Add(Caption("Last scheduled result"));
+            scheduleResult = page.Add(new Label { AutoSize = true, UseMnemonic = false });
+        }
+
+        void BuildSettings()
+        {
+            var page = Page("Settings", "Saved in settings.json in your local application data.");
+            page.Add(new RadioButton { Text = "Dark theme", AutoSize = true, Checked = settings.Theme != "light" });
+            var light = page.Add(new RadioButton { Text = "Light theme", AutoSize = true, Checked = settings.Theme == "light" });
+            var notify = page.Add(new CheckBox { Text = "Show a message when a task finishes", AutoSize = true, Checked = settings.Notify });
+            light.CheckedChanged += (s, e) => { settings.Theme = light.Checked ? "light" : "dark"; ApplyTheme(); Save(); };
+            notify.CheckedChanged += (s, e) => { settings.Notify = notify.Checked; Save(); };
+            page.Add(Stack.Row(Link("Updates", 10), Link("About Atlas", 12)));
+        }
+
+        static string Megabytes(IEnumerable<TempEntry> entries) { return (entries.Sum(t => t.Size) / 1048576.0).ToString("N1") + " MB"; }
+
+        void BuildCleanup()
+        {
+            var page = Page("Clean temporary files", "Scan lists the files in your Temp folder. Clean removes those that have not changed since the scan; files in use and anything outside Temp stay.");
+            var summary = page.Add(new Label { Text = "Not scanned yet.", AutoSize = true, UseMnemonic = false });
+            var scanned = new List<TempEntry>();
+            page.Add(Stack.Row(new AtlasButton("Scan Temp", (s, e) =>
+            {
+                List<TempEntry> found = null;
+                Run("Scan Temp", () => { found = TempCleanup.Scan(token); return found.Count + " files, " + Megabytes(found) + ", in " + Path.GetTempPath(); }, r => { scanned = found; summary.Text = r; }, true);
+            }), new AtlasButton("Clean", (s, e) =>
+            {
+                var listed = scanned;
+                Run("Clean temporary files", () => { var removed = TempCleanup.Clean(listed, token); return "Removed " + removed.Count + " of " + listed.Count + " files (" + Megabytes(removed) + ")."; }, r => { scanned = new List<TempEntry>(); summary.Text = r; }, true);
+            })));
+        }
+
+        void BuildWebDav()
+        {
+            var page = Page("WebDAV copy", "Copy a vault to a folder on your https WebDAV server, or download it into a new local folder. Server credentials stay in memory and are cleared after a successful transfer.");
+            var url = Field(page, "Server folder address (https://...)"); var user = Field(page, "User name"); var password = Field(page, "Server password", true);
+            var vault = FolderField(page, "Vault folder (empty: the Back up page's vault)"); var secret = Field(page, "Vault password (for an encrypted vault)", true);
+            var parent = FolderField(page, "Download into folder");
+            Action<string, Func<WebDav, string>> transfer = (title, work) =>
+            {
+                string address = url.Text.Trim(), name = user.Text, key = password.Text;
+                Run(title, () => work(new WebDav(address, name, key, token)), r => { password.Text = ""; secret.Text = ""; }, true);
+            };
+            page.Add(Stack.Row(new AtlasButton("Upload vault", (s, e) =>
+            {
+                string folder = vault.Text.Trim().Length > 0 ? vault.Text.Trim() : destination.Text.Trim(), key = secret.Text;
+                transfer("WebDAV upload", dav => { dav.Upload(folder, key, Log); return "Vault " + folder + " is copied and verified on the server."; });
+            }), new AtlasButton("Download vault", (s, e) =>
+            {
+                if (parent.Text.Trim().Length == 0) parent.Text = ChooseFolder() ?? "";
+                string into = parent.Text.Trim(), key = secret.Text;
+                if (into.Length == 0) { Message("Choose a folder to download into.", "WebDAV download"); return; }
+                transfer("WebDAV download", dav => "Downloaded and verified into " + dav.Fetch(into, key, Log) + ". Open it on the Restore page.");
+            })));
+        }
+
+        void BuildCloudCopies()
+        {
+            var page = Page("Cloud copies", "Keep a copy of a vault on your own WebDAV server or in your cloud account.");
+            page.Add(Caption("WebDAV: any https server with WebDAV, such as a NAS."));
+            page.Add(Stack.Row(Link("WebDAV server", 8)));
+            foreach (var provider in new[] { "Dropbox", "Google Drive", "OneDrive" })
+            {
+                string name = provider;
+                page.Add(Caption(name + ": " + (!CloudConfig.Ready(name) ? "not configured in this release." : CloudConfig.PubliclyAvailable(name) ? "ready to connect." : "preview; sign-in may be limited while the app registration is reviewed.")));
+                page.Add(Stack.Row(new AtlasButton(name, (s, e) => { cloudTitle.Text = name; Navigate(9); }) { Enabled = CloudConfig.Ready(name) }));
+            }
         }
 
         void AddSource()
@@ -207,6 +341,7 @@ namespace Atlas
             int section = index == 0 || index == 8 || index == 9 || index == 11 ? 0 : index == 6 || index == 10 || index == 12 ? 2 : 1;
             for (int i = 0; i < navigation.Count; i++) navigation[i].Selected = i == section;
             backButton.Visible = history.Count > 0;
+            if (index == 4 && !fixture) scheduleResult.Text = File.Exists(Schedules.ResultFile) ? File.ReadAllText(Schedules.ResultFile) : "No scheduled backup has run yet.";
             ApplyTheme();
         }
 
@@ -238,8 +373,8 @@ namespace Atlas
         }
 
         /// <summary>
-        /// Shows a page in the chosen theme and saves the window's content, as the screen shows it, as
-        /// a PNG.
+        /// Shows a page in the chosen theme and saves the window, as the screen shows it, as a PNG. A fixture
+        /// window has no frame, so the picture has the window's size.
         /// </summary>
         public void Preview(string png, int page, bool light)
         {
