@@ -71,6 +71,7 @@ namespace Atlas
 
         static void Expect(DavReply reply, string what, params int[] good)
         {
+            if (reply.Status == 401) throw new IOException("The WebDAV server refused the user name or password.");
             if (!good.Contains(reply.Status)) throw new IOException(what + " failed with HTTP status " + reply.Status + ".");
         }
 
