@@ -117,11 +117,12 @@ namespace Atlas
             BuildRestore();
             BuildVerify();
             BuildSchedule();
-            Page("Activity", "What the tasks of this session reported, newest last.").Add(activity);
+            Page("Activity", "What the tasks of this session reported, newest last. Ctrl+C copies the selected line.").Add(activity);
+            activity.KeyDown += (s, e) => { if (e.Control && e.KeyCode == Keys.C && activity.SelectedItem != null) Clipboard.SetText((string)activity.SelectedItem); };
             BuildSettings();
             BuildCleanup();
             BuildWebDav();
-            cloudTitle = (Label)Page("Cloud account", null).Controls[0];
+            BuildCloudAccount();
             var updates = Page("Updates", "Atlas " + Application.ProductVersion + ". A release signed by the publisher checks the publisher's website for a newer version when you ask.");
             updates.Add(Stack.Row(new AtlasButton("Check for updates", (s, e) => Run("Update check", AppUpdater.Check, null, false))));
             BuildCloudCopies();
@@ -254,6 +255,37 @@ namespace Atlas
                 string into = parent.Text.Trim(), key = secret.Text;
                 if (into.Length == 0) { Message("Choose a folder to download into.", "WebDAV download"); return; }
                 transfer("WebDAV download", dav => "Downloaded and verified into " + dav.Fetch(into, key, Log) + ". Open it on the Restore page.");
+            })));
+        }
+
+        void BuildCloudAccount()
+        {
+            var page = Page("Cloud account", "Sign in on the provider's own page. Atlas keeps only the connection token, protected for this Windows account. Upload sends the Back up page's vault.");
+            cloudTitle = (Label)page.Controls[0];
+            var secret = Field(page, "Vault password (for an encrypted vault)", true);
+            var list = new ListBox { Height = 120, AccessibleName = "Cloud backups" };
+            cloudTitle.TextChanged += (s, e) => list.Items.Clear();
+            Func<string> provider = () => cloudTitle.Text;
+            page.Add(Stack.Row(new AtlasButton("Connect", (s, e) => { string p = provider(); Run("Connect " + p, () => CloudAccount.Connect(p, Log, token), null, true); }),
+                new AtlasButton("Disconnect", (s, e) => { CloudAccount.Disconnect(provider()); list.Items.Clear(); Message(provider() + " is disconnected; its saved token is deleted.", "Disconnect"); })));
+            page.Add(Stack.Row(new AtlasButton("Upload vault", (s, e) =>
+            {
+                string p = provider(), vault = destination.Text.Trim(), key = secret.Text;
+                Run("Cloud upload", () => CloudBackups.Upload(CloudAccount.Files(p), vault, key, Log, token), r => secret.Text = "", true);
+            }), new AtlasButton("Show cloud backups", (s, e) =>
+            {
+                string p = provider(); List<CloudFile> found = null;
+                Run("Cloud backups", () => { found = CloudBackups.List(CloudAccount.Files(p)); return found.Count + " completed backups in " + p + "."; },
+                    r => { list.Items.Clear(); list.Items.AddRange(found.ToArray()); if (found.Count > 0) list.SelectedIndex = 0; }, false);
+            })));
+            page.Add(Caption("Cloud backups: date, protection and size"));
+            page.Add(list);
+            var parent = FolderField(page, "Download into folder");
+            page.Add(Stack.Row(new AtlasButton("Download backup", (s, e) =>
+            {
+                string p = provider(), into = parent.Text.Trim(), key = secret.Text; var file = list.SelectedItem as CloudFile;
+                if (file == null || into.Length == 0) { Message("Choose a cloud backup and a folder to download into.", "Cloud download"); return; }
+                Run("Cloud download", () => "Downloaded and verified into " + CloudBackups.Fetch(CloudAccount.Files(p), file, into, key, Log, token) + ". Open it on the Restore page.", r => secret.Text = "", true);
             })));
         }
 
