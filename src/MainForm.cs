@@ -90,7 +90,7 @@ namespace Atlas
         }
 
         /// <summary>
-        /// A folder field with a "Choose..." button that opens the folder dialog.
+        /// A folder field with a "Choose folder..." button that opens the folder dialog.
         /// </summary>
         TextBox FolderField(Stack page, string caption)
         {
