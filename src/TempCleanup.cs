@@ -57,7 +57,7 @@ namespace Atlas
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    if (!Data.Under(e.Path, Root) || Data.Under(Root, e.Path)) continue;
+                    if (!Data.Under(e.Path, Root)) continue;
                     Data.NoLinks(e.Path);
                     var f = new FileInfo(e.Path);
                     if (!f.Exists || f.Length != e.Size || f.LastWriteTimeUtc != e.Changed) continue;
