@@ -169,6 +169,7 @@ namespace Atlas
                 catch (InvalidOperationException e) { answer = e.Message; }
                 byte[] page = Encoding.UTF8.GetBytes("<!doctype html><title>TorriVio Atlas</title><p>" + HttpUtility.HtmlEncode(answer) + "</p>");
                 context.Response.ContentType = "text/html; charset=utf-8";
+                context.Response.ContentLength64 = page.Length;
                 context.Response.OutputStream.Write(page, 0, page.Length); context.Response.Close();
                 if (code == null) throw new InvalidOperationException(answer);
                 RequestToken(provider, new Dictionary<string, object>(), "grant_type", "authorization_code", "code", code, "redirect_uri", redirect, "code_verifier", verifier);
