@@ -181,8 +181,8 @@ namespace Atlas {
                     nav1.Invoke(ui, new object[] { 11 }); back.Invoke(ui, null); Check(destinationBox.Text == "Fixture backup destination", "Cloud chooser Back preserves the backup destination");
                     // 1000 pixels are scaled by the DPI ratio, where 96 DPI equals 100%, so the
                     // width limit holds at any display scaling.
-                    ui.Size = new Size(1600, 1000); Application.DoEvents(); Check(destinationBox.Width <= 1000 * (ui.CreateGraphics().DpiX / 96f), "Backup content stays readable in a wide window");
                     float uiScale; using (Graphics graphics = ui.CreateGraphics()) uiScale = graphics.DpiX / 96f;
+                    ui.Size = new Size(1600, 1000); Application.DoEvents(); Check(destinationBox.Width <= 1000 * uiScale, "Backup content stays readable in a wide window");
                     // The smallest window size is 900 by 650 logical pixels, scaled to the host
                     // DPI.
                     ui.Size = new Size((int)(900 * uiScale), (int)(650 * uiScale)); Application.DoEvents();
