@@ -26,7 +26,7 @@ namespace Atlas {
         void Unlock(string password){ if(!Info.Encrypted)return; if(string.IsNullOrEmpty(password))throw new InvalidOperationException("Enter this backup's password."); using(var p=new Rfc2898DeriveBytes(password,Convert.FromBase64String(Info.Salt),200000,HashAlgorithmName.SHA256))key=p.GetBytes(64); if(Info.Proof!=null&&!Equal(Convert.FromBase64String(Info.Proof),Mac(Encoding.UTF8.GetBytes("Atlas vault v1"))))throw new InvalidOperationException("Incorrect password or damaged backup settings."); }
         public Vault(string root,string password,bool create,bool encrypt){
             Root=Path.GetFullPath(root); Data.NoLinks(Root); var f=Path.Combine(Root,"atlas-vault.json");
-            if(File.Exists(f)){ Data.NoLinks(f); var fi=new FileInfo(f); if(fi.Length>65536)throw new InvalidDataException("Invalid vault settings."); Info=Data.Decode<VaultInfo>(File.ReadAllBytes(f)); if(Info.Format!=1)throw new InvalidDataException("Unsupported backup format."); Unlock(password); }
+            if(File.Exists(f)){ Data.NoLinks(f); if(new FileInfo(f).Length>65536)throw new InvalidDataException("Invalid vault settings."); Info=Data.Decode<VaultInfo>(File.ReadAllBytes(f)); if(Info.Format!=1)throw new InvalidDataException("Unsupported backup format."); Unlock(password); }
             else { if(!create)throw new InvalidDataException("Choose the Atlas backup folder containing atlas-vault.json."); if(Directory.Exists(Root)&&Directory.EnumerateFileSystemEntries(Root).Any())throw new IOException("Choose an empty folder for a new backup vault."); if(encrypt&&(password==null||password.Length<12))throw new InvalidOperationException("Use a backup password of at least 12 characters."); Info=new VaultInfo{Encrypted=encrypt,Salt=Convert.ToBase64String(Random(32))}; Unlock(password); if(encrypt)Info.Proof=Convert.ToBase64String(Mac(Encoding.UTF8.GetBytes("Atlas vault v1"))); Directory.CreateDirectory(Root); Data.Atomic(f,Data.Encode(Info)); }
             foreach(var d in new[]{"objects","snapshots"}){ var p=Path.Combine(Root,d); Data.NoLinks(p); Directory.CreateDirectory(p); }
         }
@@ -95,7 +95,7 @@ namespace Atlas {
             // under two labels.
             roots=roots.Where(p=>!roots.Any(q=>p!=q&&Data.Under(p,q))).ToList();
             var s=new Snapshot{CreatedUtc=DateTime.UtcNow.ToString("o"),Sources=roots};
-            int n=0,r0=0;
+            int created=0,reused=0;
             // The lock file is held with FileShare.None for the whole backup, so a second
             // operation on the same vault fails to open it instead of running alongside.
             using(var busy=new FileStream(Path.Combine(Root,"operation.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)) {
@@ -120,16 +120,16 @@ namespace Atlas {
                                 var obj=ObjectPath(row.Hash);
                                 // An existing object is re-verified against its checksum rather
                                 // than assumed intact before this snapshot reuses it.
-                                if(File.Exists(obj)){ VerifyObject(row,token); r0++; }
+                                if(File.Exists(obj)){ VerifyObject(row,token); reused++; }
                                 else { WriteEncoded(input,tmp,token);
                                     // The temp object is read back and hashed because the source
                                     // may have changed between hashing and copying. A mismatch
                                     // aborts the backup.
-                                    using(var h=SHA256.Create()) using(var snk=new CryptoStream(Stream.Null,h,CryptoStreamMode.Write)){ ReadEncoded(tmp,snk,token); snk.FlushFinalBlock(); if(Data.Hex(h.Hash)!=row.Hash)throw new IOException("Source changed while reading: "+file); }
+                                    using(var h=SHA256.Create()) using(var sink=new CryptoStream(Stream.Null,h,CryptoStreamMode.Write)){ ReadEncoded(tmp,sink,token); sink.FlushFinalBlock(); if(Data.Hex(h.Hash)!=row.Hash)throw new IOException("Source changed while reading: "+file); }
                                     // The object only gets its final name after verification. A
                                     // ".partial" name can never match a 64-character hex
                                     // identifier.
-                                    File.Move(tmp,obj); n++; }
+                                    File.Move(tmp,obj); created++; }
                             }
                             s.Files.Add(row); if(s.Files.Count>1000000)throw new IOException("This preview supports up to one million files per snapshot.");
                         }finally{ if(File.Exists(tmp))File.Delete(tmp); }
@@ -139,12 +139,12 @@ namespace Atlas {
             // The random suffix keeps two snapshots from the same second from colliding. The name
             // sorts by time in Snapshots().
             string name=DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,8)+ ".atlas";
-            string final=Path.Combine(Root,"snapshots",name), id=final+".partial";
+            string final=Path.Combine(Root,"snapshots",name), partial=final+".partial";
             // The 60 MiB limit stays below the 64 MiB cap in Load, which leaves room for the IV,
             // padding and tag added when the file is encrypted.
-            try{ var raw=Data.Encode(s); if(raw.Length>60L*1024*1024)throw new IOException("Snapshot metadata exceeds this preview limit. Split the folders into separate vaults."); using(var input=new MemoryStream(raw))WriteEncoded(input,id,token); token.ThrowIfCancellationRequested(); File.Move(id,final); }
-            finally{ if(File.Exists(id))File.Delete(id); }
-            log("Saved "+s.Files.Count+" files. New objects: "+n+"; reused: "+r0+"; exclusions: "+s.Warnings.Count+".");
+            try{ var raw=Data.Encode(s); if(raw.Length>60L*1024*1024)throw new IOException("Snapshot metadata exceeds this preview limit. Split the folders into separate vaults."); using(var input=new MemoryStream(raw))WriteEncoded(input,partial,token); token.ThrowIfCancellationRequested(); File.Move(partial,final); }
+            finally{ if(File.Exists(partial))File.Delete(partial); }
+            log("Saved "+s.Files.Count+" files. New objects: "+created+"; reused: "+reused+"; exclusions: "+s.Warnings.Count+".");
             foreach(var w in s.Warnings)log(w); return name;
             }
         }
