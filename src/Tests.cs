@@ -54,8 +54,8 @@ namespace Atlas {
                         Check(v.Snapshots().Count == 1, "Completed snapshot committed (encrypted=" + encrypted + ")");
                         v.Verify(one, s => { }, CancellationToken.None); Check(true, "Snapshot verifies");
                         string dest = v.Restore(one, target, s => { }, CancellationToken.None);
-                        string zero = Directory.GetFiles(dest, "alpha.txt", SearchOption.AllDirectories).Single();
-                        Check(File.ReadAllText(zero) == File.ReadAllText(Path.Combine(source, "alpha.txt")), "Unicode text round trip");
+                        string alpha = Directory.GetFiles(dest, "alpha.txt", SearchOption.AllDirectories).Single();
+                        Check(File.ReadAllText(alpha) == File.ReadAllText(Path.Combine(source, "alpha.txt")), "Unicode text round trip");
                         Check(Directory.GetFiles(dest, "zero.bin", SearchOption.AllDirectories).Select(p => new FileInfo(p).Length).Single() == 0, "Empty file round trip");
                         Check(Directory.GetDirectories(dest, "empty", SearchOption.AllDirectories).Length == 1, "Empty directory preserved");
                         Check(Data.HashFile(Directory.GetFiles(dest, "binary.bin", SearchOption.AllDirectories).Single()) == Data.HashFile(Path.Combine(source, "binary.bin")), "Binary bytes round trip");
@@ -157,9 +157,9 @@ namespace Atlas {
                     Check(pages.Count(p => p.Visible) == 1, "Only the selected workflow is visible");
                     Settings livePreferences = (Settings)typeof(MainForm).GetField("settings", flags).GetValue(ui);
                     livePreferences.Theme = "light"; typeof(MainForm).GetMethod("ApplyTheme", flags).Invoke(ui, null);
-                    Color lightBack = ui.BackColor; Check(lightBack.GetBrightness() > .8f && ui.ForeColor.GetBrightness() < .3f, "Light mode changes backgrounds and text");
+                    Check(ui.BackColor.GetBrightness() > .8f && ui.ForeColor.GetBrightness() < .3f, "Light mode changes backgrounds and text");
                     livePreferences.Theme = "dark"; typeof(MainForm).GetMethod("ApplyTheme", flags).Invoke(ui, null);
-                    lightBack = ui.BackColor; Check(lightBack.GetBrightness() < .3f && ui.ForeColor.GetBrightness() > .8f, "Dark mode restores contrast");
+                    Check(ui.BackColor.GetBrightness() < .3f && ui.ForeColor.GetBrightness() > .8f, "Dark mode restores contrast");
                     // Page indexes 7 through 10 are the advanced workflows. Each must be the only
                     // page visible once opened.
                     for (int advanced = 7; advanced < 11; advanced++) {
@@ -167,18 +167,18 @@ namespace Atlas {
                         Application.DoEvents();
                         Check(pages[advanced].Visible && pages.Count(p => p.Visible) == 1, "Advanced workflow opens separately: " + advanced);
                     }
-                    MethodInfo nav1 = typeof(MainForm).GetMethod("Navigate", flags), back = typeof(MainForm).GetMethod("GoBack", flags);
+                    MethodInfo navigate = typeof(MainForm).GetMethod("Navigate", flags), back = typeof(MainForm).GetMethod("GoBack", flags);
                     // Builds a history of page 13, then 1, then 11. The two GoBack calls must then
                     // go back through 1 and 13 in that order.
-                    nav1.Invoke(ui, new object[] { 13 }); nav1.Invoke(ui, new object[] { 1 }); nav1.Invoke(ui, new object[] { 11 }); back.Invoke(ui, null);
+                    navigate.Invoke(ui, new object[] { 13 }); navigate.Invoke(ui, new object[] { 1 }); navigate.Invoke(ui, new object[] { 11 }); back.Invoke(ui, null);
                     Check(pages[1].Visible, "Back returns cloud chooser to backup"); back.Invoke(ui, null);
                     Check(pages[13].Visible, "Back returns backup to Files hub"); Check(nav.Count == 3, "Only three main navigation sections");
-                    nav1.Invoke(ui, new object[] { 1 }); Application.DoEvents();
+                    navigate.Invoke(ui, new object[] { 1 }); Application.DoEvents();
                     TextBox destinationBox = (TextBox)typeof(MainForm).GetField("destination", flags).GetValue(ui);
                     CheckedListBox selectedBackupFolders = (CheckedListBox)typeof(MainForm).GetField("sources", flags).GetValue(ui);
                     Check(destinationBox.Visible && destinationBox.Height > 15 && selectedBackupFolders.Height >= 90, "Backup location and folder list retain usable heights");
                     destinationBox.Text = "Fixture backup destination";
-                    nav1.Invoke(ui, new object[] { 11 }); back.Invoke(ui, null); Check(destinationBox.Text == "Fixture backup destination", "Cloud chooser Back preserves the backup destination");
+                    navigate.Invoke(ui, new object[] { 11 }); back.Invoke(ui, null); Check(destinationBox.Text == "Fixture backup destination", "Cloud chooser Back preserves the backup destination");
                     // 1000 pixels are scaled by the DPI ratio, where 96 DPI equals 100%, so the
                     // width limit holds at any display scaling.
                     float uiScale; using (Graphics graphics = ui.CreateGraphics()) uiScale = graphics.DpiX / 96f;
