@@ -46,8 +46,8 @@ public static class CloudTests {
    }
    if(req.Method=="PROPFIND"){
     // The listing holds only snapshots/ entries, so only published snapshots are discoverable.
-    var body2="<d:multistatus xmlns:d='DAV:'>"+string.Join("",files.Keys.Where(k=>k.StartsWith("snapshots/")).Select(k=>"<d:response><d:href>/vault/"+k+"</d:href></d:response>"))+"</d:multistatus>";
-    return ok(207,Encoding.UTF8.GetBytes(body2));
+    var listing="<d:multistatus xmlns:d='DAV:'>"+string.Join("",files.Keys.Where(k=>k.StartsWith("snapshots/")).Select(k=>"<d:response><d:href>/vault/"+k+"</d:href></d:response>"))+"</d:multistatus>";
+    return ok(207,Encoding.UTF8.GetBytes(listing));
    }
    throw new Exception("Unexpected fixture request.");
   };

@@ -15,7 +15,6 @@ namespace Atlas
     {
         public static void Run(string root, string vault, Action<bool, string> check)
         {
-            var canceled = new CancellationToken();
             // Passes only when the action throws.
             Action<Action, string> fail = (action, label) => { bool ok = false; try { action(); } catch { ok = true; } check(ok, label); };
             check(CloudAccount.Challenge("dBjftJeZ4CVP-mB92K27uhbUJU1p1r_wW1gFWFOEjXk") == "E9Melhoa2OwvFrEMTJguCHaoeK1t8URWbuGJSstw-cM", "PKCE matches RFC 7636 test vector");
@@ -58,7 +57,7 @@ namespace Atlas
             string large = Path.Combine(root, "large-cloud-source"); Directory.CreateDirectory(large);
             // Just over one ChunkSize, so the archive spans at least two parts. The fixed seed
             // makes the bytes repeatable.
-            byte[] expected = new byte[8 * 1024 * 1024 + 1024]; new Random(42).NextBytes(expected); File.WriteAllBytes(Path.Combine(large, "large.bin"), expected);
+            byte[] expected = new byte[CloudBackups.ChunkSize + 1024]; new Random(42).NextBytes(expected); File.WriteAllBytes(Path.Combine(large, "large.bin"), expected);
             string largeVault = Path.Combine(root, "large-cloud-vault");
             using (var v = new Vault(largeVault, "", true, false)) v.Backup(new[] { large }, s => {}, CancellationToken.None);
             var largeStore = new Store();
@@ -73,7 +72,7 @@ namespace Atlas
                 check(Data.HashFile(Directory.GetFiles(rebuilt, "large.bin", SearchOption.AllDirectories).Single()) == Data.HashFile(Path.Combine(large, "large.bin")), "Multi-chunk restore preserves exact original file bytes");
             }
             // A token that is already cancelled must stop the upload at its first check.
-            canceled = new CancellationToken(true);
+            var canceled = new CancellationToken(true);
             fail(() => CloudBackups.Upload(new Store(), vault, "Fixture schedule password", s => {}, canceled), "Cancelled cloud upload does not continue");
         }
 
